@@ -1,4 +1,4 @@
-using ZALVEBEX.Model;
+using ZALVEBEX.Models;
 using ZALVEBEX.Services;
 using Plugin.InAppBilling.Abstractions;
 using System;

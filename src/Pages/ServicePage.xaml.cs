@@ -7,9 +7,7 @@ using Launcher = Xamarin.Essentials.Launcher;
 using Map = Xamarin.Essentials.Map;
 using Location = Xamarin.Essentials.Location;
 using MapLaunchOptions = Xamarin.Essentials.MapLaunchOptions;
-using OpenWhatsApp;
 using static ZALVEBEX.Models.ServiceModel;
-using static ZALVEBEX.Models.UserModel;
 using Device = Xamarin.Forms.Device;
 
 namespace ZALVEBEX.Pages

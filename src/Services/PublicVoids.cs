@@ -28,10 +28,10 @@ namespace ZALVEBEX.Services
         }
         private static DateTime VerificarSeEhHorarioVago(List<MatchServiceModel> list, DateTime datatest, int tempoAtendIndx, int DispHoraIndex)
         {
-            // Only bookings whose status matches the first two entries of
-            // LISTA_STATUS_MATCHSERVICE can clash; all other statuses are ignored.
+            // Only bookings still to come, scheduled or rescheduled (entries 0 and 2 of
+            // LISTA_STATUS_MATCHSERVICE), can clash; all other statuses are ignored.
             list = list.Where(c => c.Status == Constants.LISTA_STATUS_MATCHSERVICE[0]
-                                 || c.Status == Constants.LISTA_STATUS_MATCHSERVICE[1]).ToList();
+                                 || c.Status == Constants.LISTA_STATUS_MATCHSERVICE[2]).ToList();
 
             // Duration in minutes comes from tempoAtendIndx: 0→10, 1→30, 2→60, 3→90. Any other
             // index leaves it at 0, so only a start inside a booking counts as a clash.
@@ -146,9 +146,8 @@ namespace ZALVEBEX.Services
             var Datafim = datateste.AddMinutes(min);
             for (int i = 0; i < diasExcluidos.Count(); i++)
             {
-                // Only the day of the month is compared, so an excluded date matches that day
-                // number in every month and year.
-                if (datateste.Day == diasExcluidos[i].Day)
+                // An excluded day is a whole date, picked in a DatePicker.
+                if (datateste.Date == diasExcluidos[i].Date)
                 {
                     // A match moves the candidate to midnight of the next day.
                     var dat = datateste.AddDays(1);
