@@ -8,7 +8,7 @@ using ZALVEBEX.Services;
 namespace ZALVEBEX.Tests
 {
     /// <summary>As regras de agenda (PublicVoids.AnalisarData), de preço e de feriado em que os trabalhos se apoiam.</summary>
-    public class TestesRegras
+    public class TestesRegras : NoAparelho
     {
         // 14/12/2026 é segunda-feira; 25/12/2026, sexta-feira de Natal.
         static readonly DateTime Segunda = new DateTime(2026, 12, 14, 10, 0, 0);
