@@ -59,10 +59,13 @@ namespace ZALVEBEX.Tests
         public void Cadastrar_servico_grava_na_categoria_e_em_meus_servicos()
         {
             Responder = a => a.Title != "Imagem para Cadastro";
+            Environment.SetEnvironmentVariable("ZALVEBEX_LOCATION", "-23.5505,-46.6333");
+            Environment.SetEnvironmentVariable("ZALVEBEX_ADDRESS", "Brasil;SP;São Paulo;Sé;Praça da Sé");
             NoApp(async () =>
             {
                 await AbrirCadastro();
                 Preencher();
+                V<CheckBox>("chkbx_allowgps").IsChecked = true;
                 V<Switch>("swt_preco2").IsToggled = true;
                 Assert.True(V<Frame>("frm_preco2").IsVisible);
                 V<Picker>("pck_preco30min").SelectedIndex = 2;
@@ -72,10 +75,12 @@ namespace ZALVEBEX.Tests
                 V<Button>("btn_continuar").SendClicked();
                 await AteAlerta("Seu serviço foi cadastrado com sucesso!");
                 await AteTela<StartPage>();
+                Assert.Contains(Alertas, a => a.StartsWith("Salvar este Endereço de Trabalho?") && a.Contains("São Paulo"));
 
                 var conex = await Conex();
                 var s = Assert.Single(await conex.ListServices(Constants.LISTA_PROFISSIONAIS[0]));
                 Assert.Equal(("Ana", "Terapia de casal", 2, -1, 1, 1, true), (s.Apelido, s.Especialidade, s.Preco30minIndx, s.Preco60minIndx, s.DispDiasIndex, s.DispHoraIndex, s.Ativo));
+                Assert.Equal((true, -23.5505, -46.6333), (s.PermitGPS, s.GPSLat, s.GPSLon));
                 Assert.StartsWith("file://", s.UrlImgPerfil);
                 Assert.NotNull(s.UrlImgDipl);
                 Assert.Null(s.UrlImgLogo);
