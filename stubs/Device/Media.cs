@@ -24,9 +24,7 @@ namespace Plugin.Media
         static MediaFile Photo()
         {
             var path = Xamarin.Essentials.Settings.Get("ZALVEBEX_PHOTO");
-            if (path == null) return null;
-            if (!File.Exists(path)) throw new FileNotFoundException("ZALVEBEX_PHOTO names no file: " + path, path);
-            return new MediaFile(path);
+            return path == null ? null : new MediaFile(path);
         }
     }
 }

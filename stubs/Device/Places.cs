@@ -42,17 +42,12 @@ namespace Xamarin.Essentials
 
         public static Task<Location> GetLastKnownLocationAsync() => Task.FromResult(Here());
 
-        // Unset: no fix (null). A value that isn't "lat,lon" is a mistake in the setting.
+        // Unset: no fix (null).
         static Location Here()
         {
-            var setting = Settings.Get("ZALVEBEX_LOCATION");
-            if (setting == null) return null;
-            var parts = setting.Split(',');
-            if (parts.Length == 2
-                && double.TryParse(parts[0].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var lat) && Math.Abs(lat) <= 90
-                && double.TryParse(parts[1].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var lon) && Math.Abs(lon) <= 180)
-                return new Location(lat, lon);
-            throw new FormatException("ZALVEBEX_LOCATION must be \"lat,lon\", e.g. \"-23.5505,-46.6333\", not \"" + setting + "\".");
+            var parts = Settings.Get("ZALVEBEX_LOCATION")?.Split(',');
+            return parts == null ? null
+                : new Location(double.Parse(parts[0], CultureInfo.InvariantCulture), double.Parse(parts[1], CultureInfo.InvariantCulture));
         }
     }
 

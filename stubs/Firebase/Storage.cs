@@ -3,7 +3,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 
 namespace Firebase.Storage
@@ -47,10 +46,8 @@ namespace Firebase.Storage
         {
             try
             {
-                if (stream == null) throw new ArgumentNullException(nameof(stream));
                 if (options?.AuthTokenAsyncFactory != null) await options.AuthTokenAsyncFactory().ConfigureAwait(false);
-                var parts = path.Select(p => p == "." || p == ".." || p == "" ? "_" : Regex.Replace(p ?? "_", "[\\\\/:*?\"<>|\\x00-\\x1f]", "_"));
-                var file = Path.Combine(new[] { DataFolder.Get(), "storage" }.Concat(parts).ToArray());
+                var file = Path.Combine(new[] { DataFolder.Get(), "storage" }.Concat(path).ToArray());
                 Directory.CreateDirectory(Path.GetDirectoryName(file));
                 using (var target = File.Create(file)) await stream.CopyToAsync(target).ConfigureAwait(false);
                 return new Uri(file).AbsoluteUri;
