@@ -42,7 +42,7 @@ namespace ZALVEBEX.Pages
                 {
                     await conex.authprovider.ChangeUserPassword(Preferences.Get("tokenAuth", ""), txt_senha.Text);
 
-                    Preferences.Set("senhauser", txt_senha.Text);
+                    await SecureStorage.SetAsync("senhauser", txt_senha.Text);
 
                     await DisplayAlert("Concluído", "Sua senha foi alterada com sucesso!", "OK");
                 }

@@ -105,6 +105,7 @@ namespace ZALVEBEX.Pages
         private async void lst_agend_ItemSelected(object sender, SelectedItemChangedEventArgs e)
         {
             MatchServiceModel match = e.SelectedItem as MatchServiceModel;
+            if (match == null) return;
             lay_buttonsActives.IsEnabled = true;
 
             await DisplayAlert("Dados do Atendimento", "Tempo de Atendimento\n" +
@@ -126,7 +127,7 @@ namespace ZALVEBEX.Pages
         private async void btn_atendido_Clicked(object sender, EventArgs e)
         {
             MatchServiceModel match = lst_agend.SelectedItem as MatchServiceModel;
-            if (match != null)
+            if (match != null && match.Status != Constants.LISTA_STATUS_MATCHSERVICE[1] && match.Status != Constants.LISTA_STATUS_MATCHSERVICE[3])
             {
                 bool answer = await DisplayAlert("Aviso", "Confirmar realização do atendimento?", "Sim", "Não");
                 if (answer)
@@ -166,9 +167,10 @@ namespace ZALVEBEX.Pages
 
         private void lst_agend_ItemDisappearing(object sender, ItemVisibilityEventArgs e)
         {
-            // Clearing the selection when a row scrolls out of view keeps the buttons from acting
-            // on an item the user can no longer see.
-            lst_agend.SelectedItem = null;
+            // Clearing the selection when the selected row scrolls out of view keeps the buttons
+            // from acting on an item the user can no longer see.
+            if (e.Item == lst_agend.SelectedItem)
+                lst_agend.SelectedItem = null;
         }
 
         private async void btn_salvar_Clicked(object sender, EventArgs e)
@@ -201,7 +203,7 @@ namespace ZALVEBEX.Pages
         private async void btn_cancelar_Clicked(object sender, EventArgs e)
         {
             MatchServiceModel match = lst_agend.SelectedItem as MatchServiceModel;
-            if (match != null)
+            if (match != null && match.Status != Constants.LISTA_STATUS_MATCHSERVICE[1] && match.Status != Constants.LISTA_STATUS_MATCHSERVICE[3])
             {
                 bool answer = await DisplayAlert("Atenção!", "Deseja realmente CANCELAR o atendimento?", "Sim", "Não");
                 if (answer)

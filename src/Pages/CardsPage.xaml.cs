@@ -16,6 +16,7 @@ namespace ZALVEBEX.Pages
     {
         // FIELDS
         private bool flagVisible = false;
+        private int cargaAtual = 0; // a carga mais recente dos cards; uma anterior ainda em espera desiste
 
         List<ServiceModel> listServsTotal = new List<ServiceModel>(); // list total
         List<ServiceModel> listServsAtualCards = new List<ServiceModel>(); // list services atual da active page
@@ -65,10 +66,13 @@ namespace ZALVEBEX.Pages
         {
             // LIGA O LOAD
             load_indicator.IsVisible = true;
+            int carga = ++cargaAtual;
 
             // The cards are built only after this two-second pause, with the indicator showing
-            // meanwhile.
+            // meanwhile. A search or a cleared search in that pause starts a newer load, which
+            // builds the cards instead.
             await Task.Delay(2000);
+            if (carga != cargaAtual) return;
 
             // PERCORRE CADA POSICAO DE SERVICOS E CRIA O CARDMODEL
             for (int i = 0; i < listToCards.Count; i++)
@@ -156,7 +160,7 @@ namespace ZALVEBEX.Pages
             // Cards are only ever appended, so the layout is cleared first; otherwise the new
             // results would follow the old cards.
             lay_cards.Children.Clear();
-            string nameToSearch = searchbar.Text;
+            string nameToSearch = searchbar.Text ?? "";
 
             // The current list must be replaced before ConfigPage runs, so the button indices it
             // assigns line up with the list ButtonMore_Clicked reads.
@@ -176,10 +180,10 @@ namespace ZALVEBEX.Pages
             List<ServiceModel> listfreelance = listServsTotal.Where(c => c.NomeCompleto.Contains(nameToSearch)).ToList();
             List<ServiceModel> listespecialidade = listServsTotal.Where(c => c.Especialidade.Contains(nameToSearch)).ToList();
 
-            // Name matches come first, then specialty matches, and the cards are numbered in this
-            // order.
+            // Name matches come first, then the other specialty matches, and the cards are numbered
+            // in this order.
             listReturn.AddRange(listfreelance);
-            listReturn.AddRange(listespecialidade);
+            listReturn.AddRange(listespecialidade.Except(listfreelance));
 
             return listReturn;
         }

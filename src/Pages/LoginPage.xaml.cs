@@ -43,7 +43,7 @@ namespace ZALVEBEX.Pages
                     conexFB.Dispose();
 
                     Preferences.Set("emailuser", txt_email.Text);
-                    Preferences.Set("senhauser", txt_senha.Text);
+                    await SecureStorage.SetAsync("senhauser", txt_senha.Text);
                     Preferences.Set("tokenAuth", token);
 
                     Application.Current.MainPage = new NavigationPage(new StartPage());
@@ -81,7 +81,7 @@ namespace ZALVEBEX.Pages
 
                 Preferences.Set("tokenAuth", token);
                 Preferences.Set("emailuser", txt_email.Text);
-                Preferences.Set("senhauser", txt_senha.Text);
+                await SecureStorage.SetAsync("senhauser", txt_senha.Text);
 
                 conexFB.authprovider.Dispose();
                 conexFB.Dispose();
@@ -127,6 +127,7 @@ namespace ZALVEBEX.Pages
                     await conexFB.authprovider.SendPasswordResetEmailAsync(txt_email.Text);
                     conexFB.authprovider.Dispose();
                     conexFB.Dispose();
+                    conexFB = new ConexFB();
 
                     await DisplayAlert("Aviso", "Senha de recuperação enviada com sucesso para o email:\n" + txt_email.Text, "OK");
                 }

@@ -22,7 +22,6 @@ namespace ZALVEBEX.Pages
         MatchServiceModel matchService;
         public MatchServicePage(ServiceModel service)
         {
-            conex = new ConexFB();
             this.service = service;
             matchService = new MatchServiceModel(this.service);
             InitializeComponent();
@@ -131,7 +130,6 @@ namespace ZALVEBEX.Pages
                 date_dataInicAtend.Date = data; time_horaInicAtend.Time = data.TimeOfDay;
                 btn_dataproxima.IsEnabled = true; btn_dataproxima.Text = "Selecionar Data Mais Próxima";
                 act_load.IsRunning = false;
-                conex.Dispose();
             }
         }
 
@@ -246,7 +244,6 @@ namespace ZALVEBEX.Pages
                                     CrossLocalNotifications.Current.Show("Aviso", "Olá " + txt_nome.Text + ",Tudo bem?" + "\nÀs " + matchService.DataIniParaAtend.ToShortTimeString() + " irá começar seu atendimento Home Office - ZALVEBEX.", lstMathServcs2.Count, matchService.DataIniParaAtend.AddMinutes(-15));
                                     await DisplayAlert("Parabéns", "Você acaba de concluir o seu agendamento para o serviço. Agora o seu Whatsapp irá abrir! Por favor envie a mensagem que irá aparecer. Obrigado!", "OK");
                                     Chat.Open(matchService.NumWhatsProf, matchService.GerarMensagem(service.Apelido, txt_nome.Text));
-                                    conex.Dispose();
                                     await Navigation.PopToRootAsync();
                                 }
                             }
@@ -258,9 +255,24 @@ namespace ZALVEBEX.Pages
 
                     }
                     btn_finalizar.IsEnabled = true; btn_finalizar.Text = "Finalizar"; act_load.IsRunning = false;
-                    conex.Dispose();
                 }
             }
+        }
+
+        /// <summary>
+        /// The connection lives while the page is on screen: made when it appears, released when
+        /// it leaves.
+        /// </summary>
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            conex = new ConexFB();
+        }
+
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
+            conex.Dispose();
         }
 
         async Task<Boolean> ComprarServico(int precoId)

@@ -19,7 +19,6 @@ namespace ZALVEBEX.Pages
         private ConexFB conexFB;
         public MyServicesPage()
         {
-            conexFB = new ConexFB();
             InitializeComponent();
         }
 
@@ -38,7 +37,6 @@ namespace ZALVEBEX.Pages
             // Delete removes items from this collection, which updates the list without reloading
             // it.
             observlist = new ObservableCollection<ServiceModel>(listservices);
-            conexFB.Dispose();
             lst_services.ItemsSource = observlist;
             lst_services.IsRefreshing = false;
             // With no services, the header says so instead of showing "Total cadastrados: 0".
@@ -76,7 +74,6 @@ namespace ZALVEBEX.Pages
                 // Loads the existing periods for the service so the edit page can show them with
                 // the service.
                 listperiodos = await conexFB.ListPeriodosExcl(serviceSelect);
-                conexFB.Dispose();
 
                 await Navigation.PushAsync(new ServiceRegisterPage(serviceSelect, listperiodos));
             }
@@ -97,7 +94,6 @@ namespace ZALVEBEX.Pages
                 if (await DisplayAlert("Aviso", "Deseja realmente excluir o serviço?", "Sim", "Não"))
                 {
                     await conexFB.ExcluirService(serviceSelect);
-                    conexFB.Dispose();
                     observlist.Remove(serviceSelect);
                 }
             }
@@ -134,7 +130,6 @@ namespace ZALVEBEX.Pages
                 if (await DisplayAlert("Aviso", "Deseja realmente Atualizar o serviço? (Ativar ou Desativar)", "Sim", "Não"))
                 {
                     await conexFB.DesativarAtivarService(serviceSelect);
-                    conexFB.Dispose();
                     await DisplayAlert("Concluído", "Serviço Atualizado com sucesso", "OK");
                 }
             }
@@ -177,12 +172,19 @@ namespace ZALVEBEX.Pages
 
         /// <summary>
         /// Runs on every appearance, so the list and header are reloaded each time the page comes
-        /// back from a pushed page.
+        /// back from a pushed page. The connection lives while the page is on screen.
         /// </summary>
         protected override void OnAppearing()
         {
+            conexFB = new ConexFB();
             ConfigPage();
             base.OnAppearing();
+        }
+
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
+            conexFB.Dispose();
         }
     }
 }

@@ -54,9 +54,10 @@ namespace ZALVEBEX.Pages
             else
                 frm_90min.IsVisible = false;            
 
-            // Whole years by 365-day blocks, ignoring leap days. For example, 10957 days gives 30.
-            // Near a birthday the age can be off by one.
-            txt_idade.Text = (DateTime.Now - service.DataNasc).Days / 365 + "";
+            // Whole years, one less while this year's birthday is still to come.
+            int idade = DateTime.Today.Year - service.DataNasc.Year;
+            if (service.DataNasc.Date > DateTime.Today.AddYears(-idade)) idade--;
+            txt_idade.Text = idade + "";
 
             // The indexes must lie within the lists, or the page throws while building.
             txt_dispHora.Text = Constants.LISTA_HORAS_DISPONIVEIS[service.DispHoraIndex] + ", ";
@@ -69,19 +70,20 @@ namespace ZALVEBEX.Pages
         }
 
         /// <summary>
-        /// Only btn_Dipl is an ImageButton. The tapped Images send an Image, so the cast gives null
-        /// and StyleId throws. The catch block then opens the profile photo, which means tapping
-        /// either image, including img_Dipl, shows the profile photo.
+        /// btn_Dipl (an ImageButton) and img_Dipl open the diploma; img_Perfil opens the profile
+        /// photo.
         /// </summary>
         void img_Tapped(object sender, EventArgs e)
         {
             try
             {
-                ImageButton img = (sender as ImageButton);
+                VisualElement img = (sender as VisualElement);
                 // StyleId holds the x:Name given in XAML, so the match depends on the element
                 // names.
                 if (img.StyleId.Contains("Dipl"))
                     Navigation.PushAsync(new DiplomaPage(service.UrlImgDipl, "Diploma/Certificado"));
+                else
+                    Navigation.PushAsync(new DiplomaPage(service.UrlImgPerfil, "Foto do Perfil"));
             }
             catch
             {

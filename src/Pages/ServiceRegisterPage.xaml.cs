@@ -37,6 +37,7 @@ namespace ZALVEBEX.Pages
         public ServiceRegisterPage(Page pagetoremove, ServiceModel serviceModel)
         {
             Navigation.RemovePage(pagetoremove);
+            service = serviceModel;
             ConfigPage(service);
         }
 
@@ -49,7 +50,6 @@ namespace ZALVEBEX.Pages
 
         private void ConfigPage(ServiceModel serviceModel)
         {
-            conex = new ConexFB();
             // This must run before any named control is touched below, since those fields are set
             // up by it.
             InitializeComponent();
@@ -109,6 +109,22 @@ namespace ZALVEBEX.Pages
             BindingContext = serviceModel;
         }
 
+        /// <summary>
+        /// The connection lives while the page is on screen: made when it appears, released when
+        /// it leaves.
+        /// </summary>
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            conex = new ConexFB();
+        }
+
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
+            conex.Dispose();
+        }
+
         private async void TapGestureRecognizer_Tapped(object sender, EventArgs e)
         {
             Image imgobj = sender as Image;
@@ -130,9 +146,9 @@ namespace ZALVEBEX.Pages
 
                     // The slot is chosen by a substring of the tapped image's StyleId, and each
                     // slot gets its own stream from the media file.
-                    if (idImg.Contains("perfil")) { fotoPerfil = streamPhoto.GetStream(); }
-                    if (idImg.Contains("diploma")) { fotoDiploma = streamPhoto.GetStream(); }
-                    if (idImg.Contains("logomarca")) { fotoLogomarca = streamPhoto.GetStream(); }
+                    if (idImg.Contains("perfil")) { fotoPerfil?.Dispose(); fotoPerfil = streamPhoto.GetStream(); }
+                    if (idImg.Contains("diploma")) { fotoDiploma?.Dispose(); fotoDiploma = streamPhoto.GetStream(); }
+                    if (idImg.Contains("logomarca")) { fotoLogomarca?.Dispose(); fotoLogomarca = streamPhoto.GetStream(); }
                 }
             }
         }
@@ -353,7 +369,11 @@ namespace ZALVEBEX.Pages
                         }
                         catch
                         {
-                            await DisplayAlert("Aviso", "Salvar este local como local de trabalho?", "Sim", "Não");
+                            if (await DisplayAlert("Aviso", "Salvar este local como local de trabalho?", "Sim", "Não"))
+                            {
+                                service.GPSLat = location.Latitude;
+                                service.GPSLon = location.Longitude;
+                            }
                         }
                     }
                     else
@@ -366,6 +386,13 @@ namespace ZALVEBEX.Pages
                     await DisplayAlert("Aviso", "Não foi possível acessar a sua localização!", "Continuar");
                 }
             }
+
+            // What the model and the period list held before this attempt, put back when the save
+            // fails so that a retry adds the same days and periods only once.
+            var diasAntes = service.DiasExcluidos;
+            var diasTxtAntes = service.DiasExcluidosTxt;
+            var periodosAntes = listperiodosjaexcl.ToList();
+            var periodosTxtAntes = service.PeriodosExcluidosTxt;
 
             // Days already stored on the model are kept, and the days picked on this page are
             // appended after them.
@@ -403,10 +430,12 @@ namespace ZALVEBEX.Pages
             }
             else
             {
+                service.DiasExcluidos = diasAntes;
+                service.DiasExcluidosTxt = diasTxtAntes;
+                listperiodosjaexcl = periodosAntes;
+                service.PeriodosExcluidosTxt = periodosTxtAntes;
                 await DisplayAlert("Aviso", "Ocorreu uma falha no cadastro do seu serviço! Por favor, tente novamente.", "OK");
             }
-
-            conex.Dispose();
         }
     }
 }

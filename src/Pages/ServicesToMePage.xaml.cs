@@ -17,7 +17,6 @@ namespace ZALVEBEX.Pages
 
         public ServicesToMePage()
         {
-            conex = new ConexFB();
             InitializeComponent();
 
             ConfigPage();
@@ -46,7 +45,20 @@ namespace ZALVEBEX.Pages
 
             lst_agend.IsRefreshing = false;
             lst_concl.IsRefreshing = false;
+        }
 
+        /// <summary>
+        /// A conexão vale enquanto a página está na tela: é criada ao aparecer e liberada ao sair.
+        /// </summary>
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            conex = new ConexFB();
+        }
+
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
             conex.Dispose();
         }
 
@@ -162,7 +174,11 @@ namespace ZALVEBEX.Pages
             var lst = sender as ListView;
             var servSelected = e.SelectedItem as MatchServiceModel;
 
-            if (lst.StyleId.Contains("agend"))
+            if (lst.StyleId.Contains("agend") && servSelected.Status == Constants.LISTA_STATUS_MATCHSERVICE[3])
+            {
+                await DisplayAlert("Atenção", "Este atendimento foi cancelado.", "OK");
+            }
+            else if (lst.StyleId.Contains("agend"))
             {
                 bool confirm = await DisplayAlert("Serviço Agendado de " + servSelected.TempoAtend,
                     "Atenção!\nDeseja CANCELAR este serviço?", "Sim", "Não");

@@ -32,7 +32,7 @@ namespace ZALVEBEX.Pages
                 try
                 {
                     var email = Preferences.Get("emailuser", "");
-                    var senha = Preferences.Get("senhauser", "");
+                    var senha = await SecureStorage.GetAsync("senhauser") ?? "";
                     var auth = await conex.authprovider.SignInWithEmailAndPasswordAsync(email, senha);
                     Preferences.Set("tokenAuth", auth.FirebaseToken);
                     conex.authprovider.Dispose();
@@ -41,6 +41,8 @@ namespace ZALVEBEX.Pages
                 }
                 catch
                 {
+                    conex.authprovider.Dispose();
+                    conex.Dispose();
                     Application.Current.MainPage = new LoginPage();
                 }
 
@@ -57,12 +59,14 @@ namespace ZALVEBEX.Pages
         {
             PublicVoids pubvoid = new PublicVoids();
             MediaFile imagem = await pubvoid.TakeOrPickPhoto(false);
-            await new FirebaseStorage("your-project-id.appspot.com", null)
-                .Child("ZALVEBEX")
-                .Child("Images")
-                .Child("Services")
-                .Child("foto.jpg")
-                .PutAsync(imagem.GetStream());
+            using (imagem)
+            using (var foto = imagem.GetStream())
+                await new FirebaseStorage("your-project-id.appspot.com", null)
+                    .Child("ZALVEBEX")
+                    .Child("Images")
+                    .Child("Services")
+                    .Child("foto.jpg")
+                    .PutAsync(foto);
         }
     }
 }

@@ -54,7 +54,7 @@ namespace ZALVEBEX.Services
 
             iduser = Preferences.Get("emailuser", "").Replace(".", "-");
             emailuser = Preferences.Get("emailuser", "");
-            passuser = Preferences.Get("senhauser", "");
+            passuser = SecureStorage.GetAsync("senhauser").Result ?? "";
             userAuth = new FirebaseAuth();
             options = new FirebaseOptions
             {
@@ -72,9 +72,8 @@ namespace ZALVEBEX.Services
         /// <summary>
         /// Configuração do FirebaseClient para acesso a base de dados
         /// </summary>
-        private async void ConfigCLientFB(FirebaseOptions options)
+        private void ConfigCLientFB(FirebaseOptions options)
         {
-            await Task.Delay(1000);
             if (options != null)
             {
                 client = new FirebaseClient(DATABASE_URL, options);
@@ -127,14 +126,14 @@ namespace ZALVEBEX.Services
                 {
                     var itemcreate = await client.Child(ROOT_DATABASE).Child(SERVICES_FOLDER).Child(Constants.LISTA_PROFISSIONAIS[service.CampoAtuacaoIndex]).PostAsync(service);
                     string[] itemfinal = new string[1] { itemcreate.Key };
-                    var listservices = await ListMyServices();
+                    var listservices = await client.Child(ROOT_DATABASE).Child(USERS_FOLDER).Child(iduser).Child(MY_SERVICES_FOLDER).OnceSingleAsync<List<string[]>>() ?? new List<string[]>();
                     service.IdService = itemfinal[0];
                     await client.Child(ROOT_DATABASE).Child(USERS_FOLDER).Child(iduser).Child(MY_SERVICES_FOLDER).Child(listservices.Count.ToString()).PutAsync(itemfinal);
                 }
 
                 var urls = await SaveServicePhotos(service.IdService, liststream);
 
-                await UpdateService(service, listperiodos, urls);
+                if (!await UpdateService(service, listperiodos, urls)) return false;
 
                 return true;
             }
@@ -277,6 +276,7 @@ namespace ZALVEBEX.Services
                                         j++;
                                     }
                                 }
+                                Array.Resize(ref DiasExcluidosTxt, j);
                                 service.DiasExcluidos = DiasExcluidosTxt;
                                 mylist.Add(service);
                                 x = Constants.LISTA_PROFISSIONAIS.Count;
@@ -339,6 +339,7 @@ namespace ZALVEBEX.Services
                 catch (FirebaseStorageException ex)
                 {
                     string msg = ex.Message;
+                    throw;
                 }
             }
 
@@ -485,7 +486,10 @@ namespace ZALVEBEX.Services
             try
             {
                 await client.Child(ROOT_DATABASE).Child(SERVICES_FOLDER).Child(Constants.LISTA_PROFISSIONAIS[service.CampoAtuacaoIndex]).Child(service.IdService).DeleteAsync();
-                await client.Child(ROOT_DATABASE).Child(USERS_FOLDER).Child(iduser).Child(MY_SERVICES_FOLDER).Child(service.IdService).DeleteAsync();
+                // Os ponteiros de MyServices ficam nas posições 0, 1, …: sai o deste serviço e os outros se juntam.
+                var ponteiros = await client.Child(ROOT_DATABASE).Child(USERS_FOLDER).Child(iduser).Child(MY_SERVICES_FOLDER).OnceSingleAsync<List<string[]>>();
+                ponteiros.RemoveAll(p => p[0] == service.IdService);
+                await client.Child(ROOT_DATABASE).Child(USERS_FOLDER).Child(iduser).Child(MY_SERVICES_FOLDER).PutAsync(ponteiros);
             }
             catch
             {

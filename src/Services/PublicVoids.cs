@@ -88,20 +88,20 @@ namespace ZALVEBEX.Services
 
                 var Datafim = datatest.AddMinutes(min);
 
-                // When the end falls in the lunch break, the start moves to the full hour that is
-                // (14 − end hour) hours later. E.g. start 11:30 with 60 min ends 12:30, so the
-                // start becomes 13:00.
-                if (Datafim.Hour >= 12 && Datafim.Hour < 14)
+                // When the end falls in the lunch break (an end at 12:00 sharp is fine), the start
+                // moves to the full hour that is (14 − end hour) hours later. E.g. start 11:30 with
+                // 60 min ends 12:30, so the start becomes 13:00.
+                if (Datafim.TimeOfDay > TimeSpan.FromHours(12) && Datafim.Hour < 14)
                 {
                     var dat2 = datatest.AddHours(14 - Datafim.Hour);
                     dat2 = dat2.AddMinutes(-datatest.Minute);
                     return dat2;
                 }
 
-                // When the end is at 18:00 or later, the start moves by (24 − end hour + 8) hours
-                // with its minutes removed. E.g. start 17:30 with 60 min ends 18:30, so the start
-                // becomes 17:00 + 14h = next day 7:00.
-                if (Datafim.Hour >= 18 && Datafim.Hour <= 24)
+                // When the end is after 18:00 (18:00 sharp is fine), the start moves by (24 − end
+                // hour + 8) hours with its minutes removed. E.g. start 17:30 with 60 min ends 18:30,
+                // so the start becomes 17:00 + 14h = next day 7:00.
+                if (Datafim.TimeOfDay > TimeSpan.FromHours(18))
                 {
                     var dat2 = datatest.AddHours(24 - Datafim.Hour + 8);
                     dat2 = dat2.AddMinutes(-datatest.Minute);

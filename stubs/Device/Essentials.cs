@@ -1,9 +1,11 @@
 // Stands in for Xamarin.Essentials' device members off a phone: the settings are environment
-// variables read on every use, and Preferences live in preferences.json in the data folder.
+// variables read on every use, Preferences live in preferences.json in the data folder, and
+// SecureStorage (the phone's keystore) in secure-storage.json beside it.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.Serialization.Json;
+using System.Threading.Tasks;
 
 namespace Xamarin.Essentials
 {
@@ -26,29 +28,49 @@ namespace Xamarin.Essentials
 
     public static class Preferences
     {
+        public static string Get(string key, string defaultValue) => Store.Get("preferences.json", key, defaultValue);
+
+        public static void Set(string key, string value) => Store.Set("preferences.json", key, value);
+    }
+
+    public static class SecureStorage
+    {
+        // A key never set gives null.
+        public static Task<string> GetAsync(string key) => Task.FromResult(Store.Get("secure-storage.json", key, null));
+
+        public static Task SetAsync(string key, string value)
+        {
+            Store.Set("secure-storage.json", key, value);
+            return Task.CompletedTask;
+        }
+    }
+
+    // A file of keys and values in the data folder.
+    internal static class Store
+    {
         static readonly object Gate = new object();
         static readonly DataContractJsonSerializer Json = new DataContractJsonSerializer(typeof(Dictionary<string, string>),
             new DataContractJsonSerializerSettings { UseSimpleDictionaryFormat = true });
 
-        public static string Get(string key, string defaultValue)
+        internal static string Get(string name, string key, string defaultValue)
         {
-            lock (Gate) return Load(out _).TryGetValue(key, out var value) ? value : defaultValue;
+            lock (Gate) return Load(name, out _).TryGetValue(key, out var value) ? value : defaultValue;
         }
 
         // A null value removes the key.
-        public static void Set(string key, string value)
+        internal static void Set(string name, string key, string value)
         {
             lock (Gate)
             {
-                var all = Load(out var file);
+                var all = Load(name, out var file);
                 if (value == null) all.Remove(key); else all[key] = value;
                 using (var stream = File.Create(file)) Json.WriteObject(stream, all);
             }
         }
 
-        static Dictionary<string, string> Load(out string file)
+        static Dictionary<string, string> Load(string name, out string file)
         {
-            file = Path.Combine(Settings.DataFolder(), "preferences.json");
+            file = Path.Combine(Settings.DataFolder(), name);
             if (!File.Exists(file)) return new Dictionary<string, string>();
             using (var stream = File.OpenRead(file)) return (Dictionary<string, string>)Json.ReadObject(stream);
         }

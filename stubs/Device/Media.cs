@@ -41,12 +41,15 @@ namespace Plugin.Media.Abstractions
         public PhotoSize PhotoSize { get; set; }
     }
 
-    public class MediaFile
+    public class MediaFile : System.IDisposable
     {
         public MediaFile(string path) { Path = path; }
         public string Path { get; }
 
         // A fresh stream on each call.
         public Stream GetStream() => File.OpenRead(Path);
+
+        // Nothing is held between calls.
+        public void Dispose() { }
     }
 }

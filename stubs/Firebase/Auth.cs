@@ -69,8 +69,9 @@ namespace Firebase.Auth
             return new FirebaseAuthLink(account.Token);
         });
 
-        // Nothing is held between calls.
-        public void Dispose() { }
+        // As with the real provider, whose HTTP client goes with it, a call after Dispose fails.
+        bool disposed;
+        public void Dispose() => disposed = true;
 
         static string Key(string email) => (email ?? "").Trim().ToLowerInvariant();
 
@@ -84,10 +85,11 @@ namespace Firebase.Auth
 
         // Reads the accounts, runs the work and (for a change) writes them back, under one lock;
         // a refusal comes back as a faulted task.
-        static Task<T> Accounts<T>(bool write, Func<Dictionary<string, Account>, T> work)
+        Task<T> Accounts<T>(bool write, Func<Dictionary<string, Account>, T> work)
         {
             try
             {
+                if (disposed) throw new ObjectDisposedException(nameof(FirebaseAuthProvider));
                 lock (Gate)
                 {
                     var file = Path.Combine(DataFolder.Get(), "auth-users.json");

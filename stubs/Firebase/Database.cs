@@ -43,9 +43,9 @@ namespace Firebase.Database
 
         public ChildQuery Child(string name) => new ChildQuery(this, new string[0]).Child(name);
 
-        // Each request opens and closes the file itself, so nothing is held between requests and
-        // a disposed client keeps working (the pages go on using it).
-        public void Dispose() { }
+        // As with the real client, whose HTTP client goes with it, a request after Dispose fails.
+        internal bool Disposed;
+        public void Dispose() => Disposed = true;
     }
 
     internal static class Tree
@@ -68,6 +68,7 @@ namespace Firebase.Database
             }
             try
             {
+                if (client.Disposed) throw new ObjectDisposedException(nameof(FirebaseClient));
                 lock (Gate)
                 {
                     var file = Path.Combine(DataFolder.Get(), "db-" + Regex.Replace(Regex.Replace(client.Url, "^[a-zA-Z]+://", ""), "[^A-Za-z0-9.-]+", "_").Trim('_', '.') + ".json");
@@ -161,6 +162,18 @@ namespace Firebase.Database
                 .OrderBy(p => IsIndex(p.Key) ? p.Key.PadLeft(10, '0') : "~" + p.Key, StringComparer.Ordinal);
         }
 
+        // As the real database sends a node: an object whose keys are all indexes, with more than
+        // half of the indexes up to the largest one present, comes as an array (null in the gaps).
+        internal static JToken AsSent(JToken t)
+        {
+            if (t is JArray a) return new JArray(a.Select(AsSent));
+            if (!(t is JObject o)) return t;
+            var keys = o.Properties().Select(p => p.Name).ToList();
+            if (keys.Count > 0 && keys.All(IsIndex) && keys.Count * 2 > keys.Max(int.Parse) + 1)
+                return new JArray(Enumerable.Range(0, keys.Max(int.Parse) + 1).Select(i => o[i.ToString()] is JToken v ? AsSent(v) : JValue.CreateNull()));
+            return new JObject(o.Properties().Select(p => new JProperty(p.Name, AsSent(p.Value))));
+        }
+
         // Unique keys that sort after all earlier ones: "-" and the UTC tick count, 19 digits.
         internal static string NewKey()
         {
@@ -199,10 +212,10 @@ namespace Firebase.Database.Query
 
         // A missing node is JSON null: null for a class or string, a FirebaseException for a value type.
         public Task<T> OnceSingleAsync<T>() =>
-            Tree.Run(client, false, box => (Tree.Find(box, Full()) ?? JValue.CreateNull()).ToObject<T>(Tree.Json));
+            Tree.Run(client, false, box => Tree.AsSent(Tree.Find(box, Full()) ?? JValue.CreateNull()).ToObject<T>(Tree.Json));
 
         public Task<IReadOnlyCollection<FirebaseObject<T>>> OnceAsync<T>() =>
             Tree.Run<IReadOnlyCollection<FirebaseObject<T>>>(client, false, box => Tree.Children(Tree.Find(box, Full()))
-                .Select(p => new FirebaseObject<T>(p.Key, p.Value.ToObject<T>(Tree.Json))).ToList());
+                .Select(p => new FirebaseObject<T>(p.Key, Tree.AsSent(p.Value).ToObject<T>(Tree.Json))).ToList());
     }
 }

@@ -132,7 +132,7 @@ namespace ZALVEBEX.Tests
             toque.SendTapped(view);
         }
 
-        /// <summary>Espera o ConexFB da página ficar pronto, como uma pessoa que leva um segundo para digitar.</summary>
+        /// <summary>Um segundo, como uma pessoa que leva esse tempo para começar a digitar.</summary>
         protected static Task Pausa() => Task.Delay(1100);
 
         /// <summary>Abre o app como o telefone: new App(), a plataforma e o início; devolve quando a SplashPage sai.</summary>
@@ -152,16 +152,11 @@ namespace ZALVEBEX.Tests
             try { await new FirebaseAuthProvider(new FirebaseConfig("")).CreateUserWithEmailAndPasswordAsync(email, senha); }
             catch { }
             Preferences.Set("emailuser", email);
-            Preferences.Set("senhauser", senha);
+            await SecureStorage.SetAsync("senhauser", senha);
         }
 
-        /// <summary>Um ConexFB do usuário guardado, depois que o seu cliente do banco fica pronto.</summary>
-        protected static async Task<ConexFB> Conex()
-        {
-            var conex = new ConexFB();
-            await Task.Delay(1100);
-            return conex;
-        }
+        /// <summary>Um ConexFB do usuário guardado, pronto para uso logo que criado.</summary>
+        protected static Task<ConexFB> Conex() => Task.FromResult(new ConexFB());
 
         protected static ServiceModel NovoServico(string nome, string especialidade, int categoria = 0)
         {

@@ -36,9 +36,12 @@ namespace ZALVEBEX.Tests
 
                 await AbrirCategoria(0);
                 var cartoes = V<StackLayout>("lay_cards").Children;
-                await Ate(() => cartoes.Count == 2, "dois cartões");
-
                 var busca = V<SearchBar>("searchbar");
+                // Buscar sem ter digitado, antes de os cartões chegarem, mostra cada um uma vez.
+                busca.OnSearchButtonPressed();
+                await Task.Delay(2500);
+                Assert.Equal(2, cartoes.Count);
+
                 busca.Text = "Ansiedade";
                 busca.OnSearchButtonPressed();
                 await Ate(() => cartoes.Count == 1, "o cartão achado");
@@ -243,6 +246,7 @@ namespace ZALVEBEX.Tests
                 var s = await Gravar(NovoServico("Ana Souza", "Terapia"));
                 await Conta("cli@exemplo.com");
                 await Agendar(s, Dia, 1, "R$ 11,99");
+                await Agendar(s, Dia.AddDays(1), 0, "Grátis");
                 await Agendar(s, Dia.AddDays(-5), 2, "R$ 34,99", 1);
                 await Agendar(s, Dia.AddDays(-6), 1, "R$ 11,99", 3);
                 await AbrirApp();
@@ -253,15 +257,22 @@ namespace ZALVEBEX.Tests
                 var agendados = abas.FindByName<ListView>("lst_agend");
                 var concluidos = abas.FindByName<ListView>("lst_concl");
                 await Ate(() => agendados.ItemsSource != null, "as listas");
-                Assert.Single(agendados.ItemsSource.Cast<MatchServiceModel>());
+                var marcados = agendados.ItemsSource.Cast<MatchServiceModel>().ToList();
+                Assert.Equal(new[] { "R$ 11,99", "Grátis" }, marcados.Select(m => m.ValorPago));
                 var feitos = concluidos.ItemsSource.Cast<MatchServiceModel>().ToList();
                 Assert.Equal(new[] { "Atendido", "Cancelado" }, feitos.Select(m => m.Status));
 
-                agendados.SelectedItem = agendados.ItemsSource.Cast<MatchServiceModel>().Single();
+                Responder = a => !a.Title.StartsWith("Serviço Agendado de 10");
+                agendados.SelectedItem = marcados[0];
                 await AteAlerta("Agendamento cancelado.");
                 var conex = await Conex();
                 Assert.Equal(20 + 11.99 / 2, await conex.ConsultarCreditoUser(), 3);
                 Assert.Equal(2, (await conex.ListMyMatchServices()).Count(m => m.Status == "Cancelado"));
+                // Escolhido de novo, o já cancelado só avisa: nada de segundo reembolso.
+                agendados.SelectedItem = marcados[1];
+                agendados.SelectedItem = marcados[0];
+                await AteAlerta("Este atendimento foi cancelado.");
+                Assert.Equal(20 + 11.99 / 2, await conex.ConsultarCreditoUser(), 3);
 
                 abas.CurrentPage = abas.Children[1];
                 concluidos.SelectedItem = feitos[0];
@@ -275,7 +286,7 @@ namespace ZALVEBEX.Tests
                 Assert.Contains("'Muito boa'", avaliado.Opinioes);
 
                 concluidos.SelectedItem = feitos[1];
-                await AteAlerta("Este atendimento foi cancelado.");
+                await Ate(() => Alertas.Count(a => a.Contains("Este atendimento foi cancelado.")) == 2, "o aviso do cancelado");
                 concluidos.SelectedItem = feitos[0];
                 await AteAlerta("Você já completou sua avaliação");
             });

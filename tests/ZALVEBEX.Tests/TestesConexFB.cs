@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Xunit;
 using ZALVEBEX.Models;
+using ZALVEBEX.Services;
 
 namespace ZALVEBEX.Tests
 {
@@ -45,7 +46,8 @@ namespace ZALVEBEX.Tests
             NoApp(async () =>
             {
                 await Conta("cli@exemplo.com");
-                var conex = await Conex();
+                // Logo depois de criado, sem espera.
+                var conex = new ConexFB();
                 Assert.Equal(20, await conex.ConsultarCreditoUser());
                 await conex.ColocarCreditoUser(15.5, "cli@exemplo-com");
                 await conex.ColocarCreditoUser(-11.99, "cli@exemplo-com");

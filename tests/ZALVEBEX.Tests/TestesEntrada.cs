@@ -33,7 +33,7 @@ namespace ZALVEBEX.Tests
             {
                 Assert.IsType<LoginPage>(await AbrirApp());
                 await Conta("ana@exemplo.com");
-                Preferences.Set("senhauser", "errada");
+                await SecureStorage.SetAsync("senhauser", "errada");
                 Assert.IsType<LoginPage>(await AbrirApp());
 
                 Environment.SetEnvironmentVariable("ZALVEBEX_OFFLINE", "1");
@@ -57,7 +57,9 @@ namespace ZALVEBEX.Tests
                 V<Button>("btn_registro").SendClicked();
                 await AteTela<StartPage>();
                 Assert.Equal("bia@exemplo.com", Preferences.Get("emailuser", ""));
-                Assert.Equal("654321", Preferences.Get("senhauser", ""));
+                // A senha fica no armazenamento seguro do aparelho, não nas preferências.
+                Assert.Equal("654321", await SecureStorage.GetAsync("senhauser"));
+                Assert.Null(Preferences.Get("senhauser", null));
                 await new FirebaseAuthProvider(new FirebaseConfig("")).SignInWithEmailAndPasswordAsync("bia@exemplo.com", "654321");
             });
         }
@@ -132,6 +134,12 @@ namespace ZALVEBEX.Tests
                 V<Entry>("txt_email").Text = "ninguem@exemplo.com";
                 Tocar(label);
                 await AteAlerta("Erro: Não foi possível enviar");
+
+                // Depois do envio, o login na mesma página ainda funciona.
+                V<Entry>("txt_email").Text = "caio@exemplo.com";
+                V<Entry>("txt_senha").Text = "123456";
+                V<Button>("btn_Login").SendClicked();
+                await AteTela<StartPage>();
             });
         }
     }

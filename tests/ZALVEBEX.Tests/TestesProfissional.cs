@@ -72,6 +72,13 @@ namespace ZALVEBEX.Tests
                 V<Button>("btn_adddia").SendClicked();
                 V<StackLayout>("lay_diasexcl").Children.OfType<DatePicker>().Single().Date = Dia.Date.AddDays(3);
                 AdicionarPeriodo(Dia.Date.AddDays(10), Dia.Date.AddDays(12));
+                // Uma foto que não sobe é uma falha; tentar de novo grava os dias e o período uma vez só.
+                var bloqueio = Path.Combine(Dados, "storage");
+                File.WriteAllText(bloqueio, "");
+                V<Button>("btn_continuar").SendClicked();
+                await AteAlerta("Ocorreu uma falha no cadastro do seu serviço!");
+                await Ate(() => V<Button>("btn_continuar").IsEnabled, "Continuar de volta");
+                File.Delete(bloqueio);
                 V<Button>("btn_continuar").SendClicked();
                 await AteAlerta("Seu serviço foi cadastrado com sucesso!");
                 await AteTela<StartPage>();
@@ -84,7 +91,7 @@ namespace ZALVEBEX.Tests
                 Assert.StartsWith("file://", s.UrlImgPerfil);
                 Assert.NotNull(s.UrlImgDipl);
                 Assert.Null(s.UrlImgLogo);
-                Assert.Contains(Dia.Date.AddDays(3), s.DiasExcluidos);
+                Assert.Equal(new[] { Dia.Date.AddDays(3) }, s.DiasExcluidos);
                 Assert.Equal(s.IdService, Assert.Single(await conex.ListMyServices()).IdService);
                 var periodo = Assert.Single(await conex.ListPeriodosExcl(s));
                 Assert.Equal(new[] { Dia.Date.AddDays(10), Dia.Date.AddDays(12).AddHours(23).AddMinutes(59) }, periodo);
@@ -123,7 +130,7 @@ namespace ZALVEBEX.Tests
             {
                 await Conta("pro@exemplo.com");
                 await Gravar(NovoServico("Ana Souza", "Terapia"));
-                await Gravar(NovoServico("Bruno Lima", "Ansiedade"));
+                var bruno = await Gravar(NovoServico("Bruno Lima", "Ansiedade"));
                 await AbrirApp();
                 await AbrirMeusServicos(2);
                 var lista = V<ListView>("lst_services");
@@ -146,15 +153,20 @@ namespace ZALVEBEX.Tests
                 Assert.Equal("Ana Souza", V<Entry>("txt_nomecompleto").Text);
                 Assert.True(V<Switch>("swt_preco2").IsToggled);
                 Assert.Equal(1, V<Picker>("pck_preco30min").SelectedIndex);
+                Assert.Same(ana, new ServiceRegisterPage(Tela, ana).BindingContext);
                 await Tela.Navigation.PopAsync();
 
                 await AteTela<MyServicesPage>();
                 await Ate(() => lista.ItemsSource.Cast<ServiceModel>().Count() == 2 && !lista.IsRefreshing, "a lista de novo", 30);
-                lista.SelectedItem = lista.ItemsSource.Cast<ServiceModel>().Single(s => s.NomeCompleto == "Bruno Lima");
+                lista.SelectedItem = lista.ItemsSource.Cast<ServiceModel>().Single(s => s.NomeCompleto == "Ana Souza");
                 V<Button>("btn_excluir").SendClicked();
                 await Ate(() => lista.ItemsSource.Cast<ServiceModel>().Count() == 1, "a exclusão");
-                Assert.DoesNotContain(await conex.ListServices(Constants.LISTA_PROFISSIONAIS[0]), s => s.NomeCompleto == "Bruno Lima");
-                Assert.Single(await conex.ListMyServices());
+                Assert.DoesNotContain(await conex.ListServices(Constants.LISTA_PROFISSIONAIS[0]), s => s.NomeCompleto == "Ana Souza");
+                // Em Meus Serviços fica só o ponteiro do Bruno, e um serviço novo entra depois dele.
+                var ponteiros = await conex.client.Child("ZALVEBEX").Child("Users").Child("pro@exemplo-com").Child("MyServices").OnceSingleAsync<List<string[]>>();
+                Assert.Equal(new[] { bruno.IdService }, ponteiros.Select(p => p[0]));
+                await Gravar(NovoServico("Caio Reis", "Luto"));
+                Assert.Equal(new[] { "Bruno Lima", "Caio Reis" }, (await conex.ListMyServices()).Select(s => s.NomeCompleto));
             });
         }
 
@@ -183,9 +195,15 @@ namespace ZALVEBEX.Tests
                 await AteAlerta("Dados do Atendimento: Tempo de Atendimento\n60 minutos\n\nNome do Cliente\nCarla");
                 V<Button>("btn_atendido").SendClicked();
                 await Ate(() => matches[0].Status == "Atendido", "atendido");
+                // Um já atendido ou cancelado não se atende nem se cancela de novo; sair da seleção não quebra a página.
+                V<Button>("btn_atendido").SendClicked();
+                V<Button>("btn_cancelar").SendClicked();
+                lista.SelectedItem = null;
                 lista.SelectedItem = matches[1];
                 V<Button>("btn_cancelar").SendClicked();
                 await Ate(() => matches[1].Status == "Cancelado", "cancelado");
+                V<Button>("btn_cancelar").SendClicked();
+                V<Button>("btn_atendido").SendClicked();
                 V<Button>("btn_salvar").SendClicked();
                 await AteTela<MyServicesPage>();
 
@@ -253,7 +271,7 @@ namespace ZALVEBEX.Tests
                     V<Button>("btn_redefsenha").SendClicked();
                     await AteAlerta(alerta + ":");
                 }
-                Assert.Equal("abcdef", Preferences.Get("senhauser", ""));
+                Assert.Equal("abcdef", await SecureStorage.GetAsync("senhauser"));
                 await new FirebaseAuthProvider(new FirebaseConfig("")).SignInWithEmailAndPasswordAsync("cli@exemplo.com", "abcdef");
 
                 V<Button>("btn_addcredit").SendClicked();

@@ -55,7 +55,7 @@ namespace ZALVEBEX.Tests
         public void Dia_excluido_em_outro_mes_deixa_o_mesmo_dia_livre()
         {
             Assert.Equal(Segunda, Analisar(Segunda, Servico(0, 0, new DateTime(2026, 11, 14))));
-            // ListMyServices completa DiasExcluidos com o valor zero de DateTime, que não bloqueia o dia 1º.
+            // O valor zero de DateTime em DiasExcluidos não bloqueia o dia 1º.
             var primeiro = new DateTime(2027, 2, 1, 10, 0, 0);
             Assert.Equal(primeiro, Analisar(primeiro, Servico(0, 0, default(DateTime))));
         }
@@ -69,6 +69,9 @@ namespace ZALVEBEX.Tests
             Assert.Equal(dia.AddHours(14).AddMinutes(30), Analisar(dia.AddHours(12).AddMinutes(30), Servico(0, 1)));
             Assert.Equal(dia.AddHours(13), Analisar(dia.AddHours(11).AddMinutes(30), Servico(0, 1), 2));
             Assert.Equal(dia.AddDays(1).AddHours(7), Analisar(dia.AddHours(17).AddMinutes(30), Servico(0, 1), 2));
+            // Terminar às 12:00 ou às 18:00 em ponto cabe no expediente.
+            Assert.Equal(dia.AddHours(11), Analisar(dia.AddHours(11), Servico(0, 1), 2));
+            Assert.Equal(dia.AddHours(17), Analisar(dia.AddHours(17), Servico(0, 1), 2));
         }
 
         [Fact]
