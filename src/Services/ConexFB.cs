@@ -33,9 +33,9 @@ namespace ZALVEBEX.Services
 
         private readonly string USERPHOTO_FILENAME = "perfil.jpg";
         private readonly string COMPROVANTE_CREDITO = "comprovante.jpg";
-        private readonly string SERVICOIMG_FILEFILENAME = "serviceperfil.jpg";
-        private readonly string DIPLOMAIMG_FILEFILENAME = "diploma.jpg";
-        private readonly string LOGOMARCAIMG_FILEFILENAME = "logomarca.jpg";
+        private readonly string SERVICOIMG_FILENAME = "serviceperfil.jpg";
+        private readonly string DIPLOMAIMG_FILENAME = "diploma.jpg";
+        private readonly string LOGOMARCAIMG_FILENAME = "logomarca.jpg";
 
         private readonly string FOLDER_ROOT_STORAGE = "ZALVEBEX";
         private readonly string IMAGES_FOLDER = "Images";
@@ -49,7 +49,7 @@ namespace ZALVEBEX.Services
 
         public ConexFB()
         {
-            listfilesnames = new string[] { SERVICOIMG_FILEFILENAME, DIPLOMAIMG_FILEFILENAME, LOGOMARCAIMG_FILEFILENAME };
+            listfilesnames = new string[] { SERVICOIMG_FILENAME, DIPLOMAIMG_FILENAME, LOGOMARCAIMG_FILENAME };
             authprovider = new FirebaseAuthProvider(new FirebaseConfig(CONFIG_API_KEY));
 
             iduser = Preferences.Get("emailuser", "").Replace(".", "-");
@@ -66,13 +66,13 @@ namespace ZALVEBEX.Services
                 AuthTokenAsyncFactory = () => TakeTokenAsync()
             };
 
-            ConfigCLientFB(options);
+            ConfigClientFB(options);
         }
 
         /// <summary>
         /// Configuração do FirebaseClient para acesso a base de dados
         /// </summary>
-        private void ConfigCLientFB(FirebaseOptions options)
+        private void ConfigClientFB(FirebaseOptions options)
         {
             if (options != null)
             {
@@ -81,7 +81,7 @@ namespace ZALVEBEX.Services
         }
 
         /// <summary>
-        /// Tarefa para buscar o tollen de autenticação
+        /// Tarefa para buscar o token de autenticação
         /// </summary>
         private async Task<string> TakeTokenAsync()
         {
@@ -264,20 +264,20 @@ namespace ZALVEBEX.Services
                             service = await client.Child(ROOT_DATABASE).Child(SERVICES_FOLDER).Child(Constants.LISTA_PROFISSIONAIS[x]).Child(my[i]).OnceSingleAsync<ServiceModel>();
                             if (service != null)
                             {
-                                DateTime[] DiasExcluidosTxt = new DateTime[service.DiasExcluidos.Length];
+                                DateTime[] diasFuturos = new DateTime[service.DiasExcluidos.Length];
                                 int j = 0;
                                 service.DiasExcluidosTxt = "";
                                 for (int k = 0; k < service.DiasExcluidos.Length; k++)
                                 {
                                     if (service.DiasExcluidos[k] >= DateTime.Now)
                                     {
-                                        DiasExcluidosTxt[j] = service.DiasExcluidos[k];
-                                        service.DiasExcluidosTxt = service.DiasExcluidosTxt + DiasExcluidosTxt[j].ToShortDateString() + "\n";
+                                        diasFuturos[j] = service.DiasExcluidos[k];
+                                        service.DiasExcluidosTxt = service.DiasExcluidosTxt + diasFuturos[j].ToShortDateString() + "\n";
                                         j++;
                                     }
                                 }
-                                Array.Resize(ref DiasExcluidosTxt, j);
-                                service.DiasExcluidos = DiasExcluidosTxt;
+                                Array.Resize(ref diasFuturos, j);
+                                service.DiasExcluidos = diasFuturos;
                                 mylist.Add(service);
                                 x = Constants.LISTA_PROFISSIONAIS.Count;
                             }
@@ -336,9 +336,8 @@ namespace ZALVEBEX.Services
                         urls[x] = url;
                     }
                 }
-                catch (FirebaseStorageException ex)
+                catch (FirebaseStorageException)
                 {
-                    string msg = ex.Message;
                     throw;
                 }
             }
@@ -367,9 +366,8 @@ namespace ZALVEBEX.Services
                 }
                 await UpdateService(service, listperiodos, new string[3]);
             }
-            catch (FirebaseException ex)
+            catch (FirebaseException)
             {
-                var msg = ex.Message;
                 return false;
             }
             return true;
@@ -392,8 +390,7 @@ namespace ZALVEBEX.Services
 
                     if (matchid[i] != null)
                     {
-                        MatchServiceModel matchservice = new MatchServiceModel();
-                        matchservice = await client.Child(ROOT_DATABASE).Child(SERVICES_FOLDER).Child(MATCH_SERVICES_FOLDER).Child(servid[i]).Child(matchid[i]).OnceSingleAsync<MatchServiceModel>();
+                        MatchServiceModel matchservice = await client.Child(ROOT_DATABASE).Child(SERVICES_FOLDER).Child(MATCH_SERVICES_FOLDER).Child(servid[i]).Child(matchid[i]).OnceSingleAsync<MatchServiceModel>();
                         if (matchservice != null)
                         {
 

@@ -21,10 +21,8 @@ namespace ZALVEBEX.Services
         public static DateTime AnalisarData(DateTime dataTeste, List<MatchServiceModel> listMatches, List<DateTime[]> listPeriod, ServiceModel service, int tempoIndex)
         {
             var timecheck = VerificarSeEhDiaCadastrado(dataTeste, service.DispDiasIndex);
-            var listPeriods = listPeriod;
-            var timeCheckPeriod = VerificarSeEhDiaExcluido(timecheck, listPeriods, tempoIndex, service.DiasExcluidos);
-            var todb = VerificarSeEhHorarioVago(listMatches, timeCheckPeriod, tempoIndex, service.DispHoraIndex);
-            return todb;
+            var timeCheckPeriod = VerificarSeEhDiaExcluido(timecheck, listPeriod, tempoIndex, service.DiasExcluidos);
+            return VerificarSeEhHorarioVago(listMatches, timeCheckPeriod, tempoIndex, service.DispHoraIndex);
         }
         private static DateTime VerificarSeEhHorarioVago(List<MatchServiceModel> list, DateTime datatest, int tempoAtendIndx, int DispHoraIndex)
         {
@@ -124,7 +122,7 @@ namespace ZALVEBEX.Services
 
             return datatest;
         }
-        private static DateTime VerificarSeEhDiaExcluido(DateTime  datateste, List<DateTime[]> listPeriod, int tempoAtendIndx, DateTime[] diasExcluidos)
+        private static DateTime VerificarSeEhDiaExcluido(DateTime datateste, List<DateTime[]> listPeriod, int tempoAtendIndx, DateTime[] diasExcluidos)
         {
             int min = 0;
             if (tempoAtendIndx == 0)
@@ -233,7 +231,7 @@ namespace ZALVEBEX.Services
             {
                 if (CrossMedia.Current.IsTakePhotoSupported && CrossMedia.Current.IsCameraAvailable)
                 {
-                    MediaFile file = await CrossMedia.Current.TakePhotoAsync(new Plugin.Media.Abstractions.StoreCameraMediaOptions
+                    MediaFile file = await CrossMedia.Current.TakePhotoAsync(new StoreCameraMediaOptions
                     {
                         SaveToAlbum = false,
                         AllowCropping = true,
