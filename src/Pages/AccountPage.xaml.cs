@@ -12,7 +12,7 @@ namespace ZALVEBEX.Pages
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class AccountPage : ContentPage
     {
-        string iduser;
+        string emailuser;
         ConexFB conex = new ConexFB();
 
         public AccountPage()
@@ -23,8 +23,8 @@ namespace ZALVEBEX.Pages
 
         async void ConfigPage()
         {
-            iduser = Preferences.Get("emailuser", "");
-            lbl_email.Text = iduser;
+            emailuser = Preferences.Get("emailuser", "");
+            lbl_email.Text = emailuser;
 
             await System.Threading.Tasks.Task.Delay(2000);
 
@@ -67,7 +67,7 @@ namespace ZALVEBEX.Pages
 
             if (opcao)
             {
-                Chat.Open(Constants.NUM_WHATS_SUPPORT,  $"Olá suporte ZALVEBEX!\n\n{iduser}\nestá encaminhando comprovante de Depósito para acrescentar aos seus Créditos. (anexar comprovante)" );
+                Chat.Open(Constants.NUM_WHATS_SUPPORT,  $"Olá suporte ZALVEBEX!\n\n{emailuser}\nestá encaminhando comprovante de Depósito para acrescentar aos seus Créditos. (anexar comprovante)" );
 
                 await DisplayAlert("Mensagem", "Obrigado. O processamento do seus créditos ocorrerá dentro de 48h úteis.", "OK");
             }

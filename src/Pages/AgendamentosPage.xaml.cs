@@ -279,7 +279,6 @@ namespace ZALVEBEX.Pages
                 else
                 {
                     await DisplayAlert("Ops!", "Conflito de agenda detectado... Tente novamente alterando a data ou horário.\nObrigado!", "OK");
-                    listPeriodosExcl = null;
                 }
             }
             return false;

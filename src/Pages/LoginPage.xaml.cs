@@ -76,8 +76,8 @@ namespace ZALVEBEX.Pages
 
                 btn_registro.IsEnabled = false;
 
-                var createuser = await conexFB.authprovider.SignInWithEmailAndPasswordAsync(txt_email.Text, txt_senha.Text);
-                string token = createuser.FirebaseToken;
+                var loginuser = await conexFB.authprovider.SignInWithEmailAndPasswordAsync(txt_email.Text, txt_senha.Text);
+                string token = loginuser.FirebaseToken;
 
                 Preferences.Set("tokenAuth", token);
                 Preferences.Set("emailuser", txt_email.Text);

@@ -109,11 +109,11 @@ namespace ZALVEBEX.Pages
                 btn_dataproxima.IsEnabled = false; btn_dataproxima.Text = "Buscando...";
                 DateTime data = DateTime.Now.AddMinutes(32);
                 List<DateTime[]> listPeriodExcl = await conex.ListPeriodosExcl(service);
-                List<MatchServiceModel> lstMathServcs = await conex.ListMatchServices(service.IdService);
+                List<MatchServiceModel> lstMatchServcs = await conex.ListMatchServices(service.IdService);
                 bool achou = false;
                 while (!achou && (data - DateTime.Now) < TimeSpan.FromDays(365))
                 {
-                    DateTime data2 = PublicVoids.AnalisarData(data, lstMathServcs, listPeriodExcl, service, pck_tempoAtend.SelectedIndex);
+                    DateTime data2 = PublicVoids.AnalisarData(data, lstMatchServcs, listPeriodExcl, service, pck_tempoAtend.SelectedIndex);
                     if (data == data2)
                     {
                         achou = true;
@@ -151,8 +151,8 @@ namespace ZALVEBEX.Pages
                 {
                     btn_finalizar.IsEnabled = false; btn_finalizar.Text = "Finalizando..."; act_load.IsRunning = true;
                     List<DateTime[]> listPeriodExcl = await conex.ListPeriodosExcl(service);
-                    List<MatchServiceModel> lstMathServcs = await conex.ListMatchServices(service.IdService);
-                    DateTime data = PublicVoids.AnalisarData(datainit, lstMathServcs, listPeriodExcl, service, pck_tempoAtend.SelectedIndex);
+                    List<MatchServiceModel> lstMatchServcs = await conex.ListMatchServices(service.IdService);
+                    DateTime data = PublicVoids.AnalisarData(datainit, lstMatchServcs, listPeriodExcl, service, pck_tempoAtend.SelectedIndex);
                     if (datainit == data)
                     {
                         if (await DisplayAlert("Confirmação", "Deseja realmente agendar o seu atendimento Home Office para:" + "\n\nDia " + date_dataInicAtend.Date.ToShortDateString() + " às " + time_horaInicAtend.Time.ToString() + "\nDurante " + (pck_tempoAtend.SelectedItem).ToString() + "\nNo valor de " + lbl_preco.Text + "\npara o serviço de "
@@ -240,8 +240,8 @@ namespace ZALVEBEX.Pages
                                 service.NAtendAgend++;
                                 if (await conex.SaveMatchService(service, matchService))
                                 {
-                                    List<MatchServiceModel> lstMathServcs2 = await conex.ListMyMatchServices();
-                                    CrossLocalNotifications.Current.Show("Aviso", "Olá " + txt_nome.Text + ",Tudo bem?" + "\nÀs " + matchService.DataIniParaAtend.ToShortTimeString() + " irá começar seu atendimento Home Office - ZALVEBEX.", lstMathServcs2.Count, matchService.DataIniParaAtend.AddMinutes(-15));
+                                    List<MatchServiceModel> lstMatchServcs2 = await conex.ListMyMatchServices();
+                                    CrossLocalNotifications.Current.Show("Aviso", "Olá " + txt_nome.Text + ",Tudo bem?" + "\nÀs " + matchService.DataIniParaAtend.ToShortTimeString() + " irá começar seu atendimento Home Office - ZALVEBEX.", lstMatchServcs2.Count, matchService.DataIniParaAtend.AddMinutes(-15));
                                     await DisplayAlert("Parabéns", "Você acaba de concluir o seu agendamento para o serviço. Agora o seu Whatsapp irá abrir! Por favor envie a mensagem que irá aparecer. Obrigado!", "OK");
                                     Chat.Open(matchService.NumWhatsProf, matchService.GerarMensagem(service.Apelido, txt_nome.Text));
                                     await Navigation.PopToRootAsync();

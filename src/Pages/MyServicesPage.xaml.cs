@@ -58,10 +58,10 @@ namespace ZALVEBEX.Pages
         {
             await lay_infosdisplay.FadeTo(0.2, 250, Easing.CubicInOut);
             await lay_infosdisplay.FadeTo(1, 250, Easing.CubicInOut);
-            ServiceModel mapsmodel = e.SelectedItem as ServiceModel;
+            ServiceModel serviceSelect = e.SelectedItem as ServiceModel;
             // If the selected item is not a ServiceModel, the page binding context becomes null
             // and the detail labels go blank.
-            BindingContext = mapsmodel;
+            BindingContext = serviceSelect;
         }
 
         private async void btn_editar_Clicked(object sender, EventArgs e)

@@ -41,9 +41,9 @@ namespace ZALVEBEX.Pages
             ConfigPage(service);
         }
 
-        public ServiceRegisterPage(ServiceModel serviceModel, List<DateTime[]> listperiodojasexcl)
+        public ServiceRegisterPage(ServiceModel serviceModel, List<DateTime[]> listperiodosjaexcl)
         {
-            listperiodosjaexcl = listperiodojasexcl;
+            this.listperiodosjaexcl = listperiodosjaexcl;
             service = serviceModel;
             ConfigPage(service);
         }
@@ -134,9 +134,9 @@ namespace ZALVEBEX.Pages
             // save.
             if (btn_continuar.IsEnabled)
             {
-                bool oponcao = await DisplayAlert("Imagem para Cadastro", "De onde deseja buscar a imagem para ser anexada ao seu cadastro?", "Câmera", "Galeria de Fotos");
+                bool opcao = await DisplayAlert("Imagem para Cadastro", "De onde deseja buscar a imagem para ser anexada ao seu cadastro?", "Câmera", "Galeria de Fotos");
 
-                MediaFile streamPhoto = await new PublicVoids().TakeOrPickPhoto(oponcao);
+                MediaFile streamPhoto = await new PublicVoids().TakeOrPickPhoto(opcao);
 
                 if (streamPhoto != null)
                 {
@@ -305,7 +305,7 @@ namespace ZALVEBEX.Pages
                     listperiodosjaexcl.Clear();
                     service.PeriodosExcluidosTxt = "";
 
-                    lbl_periodossexcl.Text = "";
+                    lbl_periodosexcl.Text = "";
                     listperiodos.Clear();
                     lay_periodosexcl.Children.Clear();
                 }
@@ -405,9 +405,7 @@ namespace ZALVEBEX.Pages
                 service.DiasExcluidosTxt = service.DiasExcluidosTxt + ($"{listdias[i].Date.ToShortDateString()}\n");
             }
 
-            // The array is replaced with the merged list on the next line, so it holds the old
-            // days followed by the new ones.
-            service.DiasExcluidos = new DateTime[datasexcl.Count];
+            // The array now holds the old days followed by the new ones.
             service.DiasExcluidos = datasexcl.ToArray();
 
             for (int i = 0; i < listperiodos.Count; i++)
@@ -416,7 +414,7 @@ namespace ZALVEBEX.Pages
                 // a period picked as the 10th to the 12th is stored as 10th 00:00 to 12th 23:59.
                 listperiodosjaexcl.Add(new DateTime[] { listperiodos[i][0].Date, listperiodos[i][1].Date.AddHours(23).AddMinutes(59) });
 
-                service.PeriodosExcluidosTxt = service.PeriodosExcluidosTxt + ($"{"De "}{listperiodos[i][0].Date.ToShortDateString()} a {listperiodos[i][1].Date.ToShortDateString()}\n");
+                service.PeriodosExcluidosTxt = service.PeriodosExcluidosTxt + ($"De {listperiodos[i][0].Date.ToShortDateString()} a {listperiodos[i][1].Date.ToShortDateString()}\n");
             }
 
             // The photo order is profile, diploma, logo. The logo is not a required field, so its

@@ -231,7 +231,6 @@ namespace ZALVEBEX.Pages
 
                         lst_agend.IsRefreshing = false;
                         await DisplayAlert("Mensagem", "Agendamento cancelado.", "OK");
-                        matchServ = null;
                     }
                 }
             }
